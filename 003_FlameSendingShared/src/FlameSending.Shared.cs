@@ -3,8 +3,6 @@
 #nullable restore
 #pragma warning restore
 global using FlameSending.Shared;
-global using FlameSending.Shared.Licensing;
-global using FlameSending.Shared.Security;
 global using System;
 global using System.Collections.Generic;
 global using System.IO;
