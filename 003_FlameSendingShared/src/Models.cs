@@ -31,7 +31,7 @@ public sealed record VoiceRuntimeProbe(bool ComponentsLoaded,bool NativeFileExis
  /// </summary>
  public bool RepairRequired=>NativeFileExists&&!ComponentsLoaded&&ComponentLoaderError is 126 or 127&&NativeLoaderError is 126 or 127;
  public string Status=>Healthy?"Ready":RepairRequired?"MissingOrDamaged":"Unavailable"; public static VoiceRuntimeProbe Unknown=>new(false,false,0,0,false);}
-public enum RuntimeRepairOutcome{NotAttempted,AlreadyPresent,Success,RebootRequired,Cancelled,Failed,InvalidInstaller,Unavailable}
+public enum RuntimeRepairOutcome{NotAttempted,AlreadyPresent,Success,RebootRequired,Cancelled,Failed,InvalidInstaller,Unavailable,LaunchFailed,DownloadFailed,VerificationFailed}
 public enum UpdateKind{None,Optional,Required}
 public sealed record RuntimeRepairResult(RuntimeRepairOutcome Outcome,int Code,VoiceRuntimeProbe After){public bool RebootRequired=>Outcome==RuntimeRepairOutcome.RebootRequired;public bool Usable=>After.Healthy&&Outcome is RuntimeRepairOutcome.Success or RuntimeRepairOutcome.AlreadyPresent;public int HelperExit=>RebootRequired?3010:Usable?0:Outcome==RuntimeRepairOutcome.Cancelled?1602:1;}
 public static class VoiceRuntimePolicy{public const string InstallerSha256="843068991DAAA1F73AD9F6239BCE4D0F6A07A51F18C37EA2A867E9BECA71295C";public const string InstallerVersion="14.51.36247.0";public const string ArgumentsInstall="/install /quiet /norestart";public const string ArgumentsRepair="/repair /quiet /norestart";

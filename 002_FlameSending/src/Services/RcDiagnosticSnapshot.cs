@@ -34,3 +34,82 @@ internal sealed record RcDiagnosticSnapshot(
     public bool? LastSave { get; init; }
     public string UpdaterHealth { get; init; } = "UNKNOWN";
 }
+
+/// <summary>
+/// The text that Copy diagnostics puts on the clipboard: fixed fields, stage results and events,
+/// never a message, path or text the user wrote.
+/// </summary>
+internal static class RcDiagnosticReport
+{
+    static readonly (DiagnosticComponent Component, DiagnosticStage Stage)[] Stages =
+    [
+        (DiagnosticComponent.PhraseLibrary, DiagnosticStage.StorageLoad), (DiagnosticComponent.PhraseLibrary, DiagnosticStage.Save),
+        (DiagnosticComponent.PhraseLibrary, DiagnosticStage.Autosave), (DiagnosticComponent.Hotkey, DiagnosticStage.Start),
+        (DiagnosticComponent.QuickMessage, DiagnosticStage.Trigger), (DiagnosticComponent.Shell, DiagnosticStage.DeliveryComplete),
+        (DiagnosticComponent.Radial, DiagnosticStage.OverlayOpen), (DiagnosticComponent.Radial, DiagnosticStage.DeliveryComplete),
+        (DiagnosticComponent.TextInjection, DiagnosticStage.SendInput), (DiagnosticComponent.Voice, DiagnosticStage.RecordingStart),
+        (DiagnosticComponent.VoiceWorker, DiagnosticStage.Initialize), (DiagnosticComponent.Runtime, DiagnosticStage.Initialize),
+        (DiagnosticComponent.Runtime, DiagnosticStage.Recovery), (DiagnosticComponent.Updater, DiagnosticStage.Initialize),
+        (DiagnosticComponent.Library, DiagnosticStage.BulkPhraseImport), (DiagnosticComponent.Library, DiagnosticStage.BulkAction),
+        (DiagnosticComponent.Library, DiagnosticStage.PhraseCopy),
+    ];
+
+    public static string Build(RcDiagnosticSnapshot snapshot, string logFolder, DateTimeOffset utcNow)
+    {
+        var s = snapshot;
+        var text = new System.Text.StringBuilder($"FLAME SENDING DIAGNOSTICS\nGenerated UTC: {utcNow:O}\n");
+        foreach (var (name, value) in new (string, object?)[]
+        {
+            ("Process started UTC", s.Started.ToString("O")), ("Version", s.Version), ("Windows", s.Windows), ("Architecture", s.Architecture),
+            ("DPI", $"{s.DpiX}x{s.DpiY}"), ("Integrity", s.Integrity), ("Offline access active", s.OfflineActive), ("Master switch", s.Master),
+            ("Paused", s.Paused), ("Global hook installed", s.HookInstalled), ("Physical key observed", s.PhysicalObserved),
+            ("Quick bindings", s.QuickBindings), ("Radial attached", s.RadialAttached), ("Radial trigger valid", s.RadialValid),
+            ("Radial enabled", s.RadialEnabled), ("Voice present", s.VoicePresent), ("Voice worker", s.Worker), ("Microphone", s.Microphone),
+            ("Text injection present", s.InjectionPresent), ("UI locale", s.UiLocale), ("Recognition mode", s.RecognitionMode),
+            ("Access allowed", s.AuthAllowed), ("Storage loaded", s.StorageLoaded), ("Storage valid", s.StorageValid),
+            ("Phrases", s.PhraseCount), ("Folders", s.FolderCount), ("Broken references", s.BrokenReferences), ("Migration", s.Migration),
+            ("Last save", s.LastSave is { } saved ? saved ? "PASS" : "FAIL" : "NOT OBSERVED"), ("Updater", s.UpdaterHealth),
+        })
+            text.Append(name).Append(": ").Append(value).Append('\n');
+        text.Append("\nVOICE RUNTIME\n").Append(s.VoiceRuntime ?? "NOT OBSERVED").Append("\n\nVOICE WORKER\n")
+            .Append(s.VoiceWorker?.Format() ?? "NOT OBSERVED").Append("\n\nSTAGES\n");
+        var events = PipelineDiagnostics.Snapshot();
+        foreach (var (component, stage) in Stages) text.Append($"{component} {stage}: {PipelineDiagnostics.Status(events, component, stage)}\n");
+        text.Append("\nLAST VOICE ATTEMPT\n");
+        foreach (var e in PipelineDiagnostics.VoiceSnapshot()) text.Append($"{e.Utc:O} stage={e.Stage} outcome={e.Outcome} exception={e.ExceptionType} HRESULT={e.HResult} reason={e.SafeReason}\n");
+        text.Append('\n').Append(PipelineDiagnostics.Format(events)).Append("\nINPUT LOG (last 100 safe lines)\n");
+        try
+        {
+            var log = Path.Combine(logFolder, "Logs", "input-diagnostics.log");
+            if (File.Exists(log))
+                foreach (var line in File.ReadLines(log).TakeLast(100)) if (SafeEvent(line) is { } safe) text.Append(safe).Append('\n');
+        }
+        catch (IOException) { text.Append("UNREADABLE\n"); }
+        return text.ToString();
+    }
+
+    static readonly System.Text.RegularExpressions.Regex Safe = new(
+        @"\A[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}(\.[0-9]+)?(Z|[+-][0-9]{2}:[0-9]{2}) [A-Za-z][A-Za-z0-9 =:,._()/+-]{0,600}\z");
+
+    /// <summary>
+    /// A timestamp, then only letters, digits and the punctuation of the app's own key=value
+    /// lines. Anything else (other scripts, quotes, @, backslashes, line breaks) may be user text,
+    /// and the line is rejected with null.
+    /// </summary>
+    public static string? SafeEvent(string line) => Safe.IsMatch(line) ? line : null;
+}
+
+/// <summary>Puts the report on the clipboard, retrying briefly while another program holds it.</summary>
+internal static class RcDiagnosticCopy
+{
+    public static async Task<bool> TryAsync(string report, Action<string> write)
+    {
+        for (var attempt = 0; attempt < 3; attempt++)
+        {
+            try { write(report); return true; }
+            catch (System.Runtime.InteropServices.ExternalException) { await Task.Delay(60); }
+            catch (Exception ex) { Log.Error(ex); return false; }
+        }
+        return false;
+    }
+}

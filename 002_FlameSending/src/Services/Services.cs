@@ -34,6 +34,25 @@ public static class Log
             File.AppendAllText(Path.Combine(Folder, "Logs", DateTime.Today.ToString("yyyy-MM-dd") + ".log"), $"{DateTime.Now:O} {ex.GetType().Name} HRESULT={ex.HResult:X}\n");
         } catch { }
     }
+    /// <summary>
+    /// Writes the stage's start, and its end with the elapsed time when the result is disposed.
+    /// </summary>
+    public static IDisposable Stage(string name)
+    {
+        var watch = Stopwatch.StartNew();
+        Write($"{DateTimeOffset.UtcNow:O} stage {name} started\n");
+        return new StageEnd(() => Write($"{DateTimeOffset.UtcNow:O} stage {name} ended after {watch.ElapsedMilliseconds} ms\n"));
+    }
+    static void Write(string line)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "Logs"));
+            File.AppendAllText(Path.Combine(Folder, "Logs", DateTime.Today.ToString("yyyy-MM-dd") + ".log"), line);
+        }
+        catch { }
+    }
+    sealed class StageEnd(Action end) : IDisposable { public void Dispose() => end(); }
     static readonly object inputLogLock = new();
     /// <summary>
     /// Calls to this method, including the Observe call, are kept only in source files that define

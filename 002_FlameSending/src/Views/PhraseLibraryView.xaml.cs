@@ -523,8 +523,8 @@ public partial class PhraseLibraryView : UserControl, IDisposable
         ModalBody.Children.Add(Hint(Tr("TagHint")));
         TextBox tags = new();
         ModalBody.Children.Add(tags);
-        ModalBody.Children.Add(B(Tr("TagAdd"), () => _ = ExecuteAction(ids, PhraseBulkAction.AddTags, text: tags.Text)));
-        ModalBody.Children.Add(B(Tr("TagRemove"), () => _ = ExecuteAction(ids, PhraseBulkAction.RemoveTags, text: tags.Text)));
+        ModalBody.Children.Add(B(Tr("TagAdd"), () => _ = ExecuteAction(ids, PhraseBulkAction.TagsAdd, text: tags.Text)));
+        ModalBody.Children.Add(B(Tr("TagRemove"), () => _ = ExecuteAction(ids, PhraseBulkAction.TagsRemove, text: tags.Text)));
         ModalBody.Children.Add(B(LocalizationService.Current["Cancel"], CloseModal));
         tags.Focus();
     }

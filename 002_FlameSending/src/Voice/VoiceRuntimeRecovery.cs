@@ -72,7 +72,7 @@ public sealed class VoiceRuntimeRecovery
             LastResult = await install();
             Probe = LastResult.After;
             PipelineDiagnostics.Record(DiagnosticComponent.Runtime, DiagnosticStage.Recovery,
-                LastResult.Usable ? DiagnosticOutcome.Success : DiagnosticOutcome.Fail, code: LastResult.Code);
+                LastResult.Usable ? DiagnosticOutcome.Success : DiagnosticOutcome.Fail, win32: LastResult.Code);
             return LastResult;
         }
         catch (Exception exception)
