@@ -30,7 +30,7 @@ public partial class App : Application
         Log.Startup();
         LocalizationService.Current.SetLanguage(new SettingsService().Load().Settings.Language);
         await UpdateService.Current.CheckAsync();
-        if (UpdateService.Current.Kind != UpdateService.InstallKind.None)
+        if (UpdateService.Current.Kind != Shared.UpdateKind.None)
         {
             var window = new UpdateWindow();
             window.ShowDialog();

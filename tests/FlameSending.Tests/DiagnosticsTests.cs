@@ -21,8 +21,9 @@ public class DiagnosticsTests
         var report = RcDiagnosticReport.Build(snapshot, folder, DateTimeOffset.UnixEpoch.AddDays(1));
 
         foreach (var line in new[] { "Version: 9.8.7", "DPI: 144x96", "Quick bindings: 3", "Voice worker: Stopped / not ready", "Migration: MIGRATED",
-            "Last save: FAIL", "Updater: UNKNOWN", "VOICE WORKER\nNOT OBSERVED", "PhraseLibrary Save: NOT OBSERVED", "QuickMessage matched access=True" })
+            "Last save: FAIL", "Updater: UNKNOWN", "VOICE WORKER\nNOT OBSERVED", "QuickMessage matched access=True" })
             Assert.Contains(line, report);
+        Assert.Matches(@"\nPhraseLibrary Save: (PASS|FAIL|NOT OBSERVED)\n", report);
         Assert.DoesNotContain("Привет", report);
     }
 

@@ -40,3 +40,19 @@ public class HotkeyTests
         if (text is not null) Assert.Throws<FormatException>(() => Hotkey.Parse(text));
     }
 }
+
+public class RadialGeometryTests
+{
+    [Theory]
+    [InlineData(0, -50, 8, 0)]
+    [InlineData(50, 0, 4, 1)]
+    [InlineData(0, 50, 4, 2)]
+    [InlineData(-50, 0, 4, 3)]
+    [InlineData(-20, -60, 8, 0)]
+    [InlineData(-40, -60, 8, 7)]
+    [InlineData(60, 30, 12, 4)]
+    [InlineData(5, 5, 8, -1)]
+    [InlineData(100, 0, 8, -1)]
+    public void SectorsRunClockwiseFromTheTop(double x, double y, int sectors, int expected) =>
+        Assert.Equal(expected, FlameSending.Views.RadialGeometry.Sector(x, y, 90, sectors));
+}

@@ -551,7 +551,7 @@ public partial class MainWindow : Window
     string ValidateRadialKey(string text)
     {
         if (!VoiceHotkey.TryParse(text, out VoiceGesture radial) || VoiceHotkey.Reserved(radial)) return LocalizationService.Current["UI.0da06a683ca8"];
-        if (VoiceHotkey.Conflicts(text, vm.Config, printableQuickActivation: true)) return LocalizationService.Current["UI.bfb42fd6d72d"];
+        if (VoiceHotkey.Conflicts(text, vm.Config, ignoreRadial: true)) return LocalizationService.Current["UI.bfb42fd6d72d"];
         if (voice?.Settings.Enabled == true && VoiceHotkey.TryParse(voice.Settings.Hotkey, out VoiceGesture voiceGesture) && radial.Modifiers == voiceGesture.Modifiers && (VoiceHotkey.KeyMatches(radial.Key, voiceGesture.Key) || VoiceHotkey.KeyMatches(voiceGesture.Key, radial.Key))) return LocalizationService.Current["UI.64d4ce61ec42"];
         return null!;
     }
@@ -1162,4 +1162,6 @@ public partial class MainWindow : Window
     /// </summary>
     bool ReminderRunning => !UpdateService.Current.Required && vm.Settings.Enabled && hotkeys is not null && !hotkeys.Paused && !shuttingDown && !savedForExit;
     static LocalizationService L => LocalizationService.Current;
+    /// <summary>Model downloads follow only absolute https redirects without user info.</summary>
+    public static bool ValidUpdateUrl(string url) => AppRelease.IsHttps(url);
 }

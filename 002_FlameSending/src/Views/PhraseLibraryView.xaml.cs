@@ -1024,7 +1024,7 @@ public partial class PhraseLibraryView : UserControl, IDisposable
         // The modifier is added before capture.Handle so the combined modifier bits already
         // include the key being pressed.
         if (!up && active && VoiceHotkey.ModifierBit(key) != 0) modifiers.Add(key);
-        bool consumed = capture.Handle(key, up);
+        bool consumed = capture.Handle(key, up, false);
         // Released keys leave the set only after Handle has seen the key-up with the modifier
         // still counted.
         if (up) modifiers.Remove(key);

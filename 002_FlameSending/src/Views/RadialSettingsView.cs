@@ -152,7 +152,7 @@ public sealed class RadialSettingsView : Controls.UserControl, IDisposable {
     /// closed before re-observing.
     /// </summary>
     private void ModelChanged(object? sender, PropertyChangedEventArgs e) { if(e.PropertyName==nameof(MainViewModel.Active)){EndCapture();selector.IsOpen=false;ObserveProfile();Refresh();} }
-    private void SettingsChanged(object? sender, PropertyChangedEventArgs e) { if(e.PropertyName==nameof(AppSettings.RadialOverlay))Refresh(); }
+    private void SettingsChanged(object? sender, PropertyChangedEventArgs e) { if(e.PropertyName==nameof(Settings.RadialOverlay))Refresh(); }
     /// <summary>
     /// Old handlers are removed before the set is cleared. The set holds exactly the items that
     /// were subscribed, so they can still be unsubscribed after they leave the collection.

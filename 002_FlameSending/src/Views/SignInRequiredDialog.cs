@@ -18,5 +18,7 @@ namespace FlameSending.Views
 }
  internal static class UiPalette{public static System.Windows.Media.Color Primary=>(System.Windows.Media.Color)System.Windows.Application.Current.Resources["PrimaryAccentColor"];
 public static System.Windows.Media.Color Glow=>(System.Windows.Media.Color)System.Windows.Application.Current.Resources["GlowAccentColor"];
-public static System.Windows.Media.Color Dark=>(System.Windows.Media.Color)System.Windows.Application.Current.Resources["DarkAccentColor"];}
+public static System.Windows.Media.Color Dark=>(System.Windows.Media.Color)System.Windows.Application.Current.Resources["DarkAccentColor"];
+public static System.Windows.Media.Brush Secondary=>Brushes.LightGray;
+public static System.Windows.Media.Brush Text=>Brushes.White;}
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using FlameSending.Services;
+using FlameSending.Views;
 
 namespace FlameSending.Voice;
 /// <summary>

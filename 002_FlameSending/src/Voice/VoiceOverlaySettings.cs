@@ -32,6 +32,10 @@ public sealed record VoiceOverlayLayout(double Width, double Height, bool Text, 
     public static VoiceOverlayLayout For(VoiceOverlayPreset preset) => preset switch { VoiceOverlayPreset.Compact => new(260, 210, true, 20, false), VoiceOverlayPreset.Minimal => new(240, 58, false, 12, true), VoiceOverlayPreset.TextOnly => new(280, 310, true, 0, false), VoiceOverlayPreset.IndicatorOnly => new(164, 58, false, 5, true), _ => new(280, 270, true, 30, false) };
     public static string Name(VoiceOverlayPreset preset, bool ru) => preset switch { VoiceOverlayPreset.Compact => Services.LocalizationService.Current["Compact"], VoiceOverlayPreset.Minimal => Services.LocalizationService.Current["Minimal"], VoiceOverlayPreset.TextOnly => Services.LocalizationService.Current["Text only"], VoiceOverlayPreset.IndicatorOnly => Services.LocalizationService.Current["Indicator only"], _ => Services.LocalizationService.Current["Full"] };
 }
+public static class VoiceOverlayPresetLayout
+{
+    public static VoiceOverlayLayout Layout(this VoiceOverlayPreset preset) => VoiceOverlayLayout.For(preset);
+}
 public sealed record VoiceOverlaySettings
 {
     public double Opacity { get; init; } = 100;

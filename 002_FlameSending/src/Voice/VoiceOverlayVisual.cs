@@ -34,6 +34,35 @@ public sealed class VoiceOverlayVisual : Border
         Visibility = Visibility.Collapsed
     };
     /// <summary>
+    /// Builds the parts once: the header holds the microphone, the title with its state row, and
+    /// the hide button in three columns; the transcript scrolls inside the body; the level row
+    /// holds the waveform and the timer. Apply arranges them per preset.
+    /// </summary>
+    public VoiceOverlayVisual()
+    {
+        Microphone = new Border { BorderThickness = new Thickness(1.5), Child = new UiIcon { Kind = "Voice", Margin = new Thickness(6) } };
+        HideButton = new Button { Content = "×", Width = 26, Height = 26, VerticalAlignment = VerticalAlignment.Top };
+        Header = new Grid();
+        Header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        Header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Dot.Margin = new Thickness(0, 0, 6, 0); Dot.VerticalAlignment = VerticalAlignment.Center;
+        stateRow.Children.Add(Dot); stateRow.Children.Add(Status);
+        title.Children.Add(titleLabel); title.Children.Add(stateRow);
+        Grid.SetColumn(title, 1); Grid.SetColumn(HideButton, 2);
+        Header.Children.Add(Microphone); Header.Children.Add(title); Header.Children.Add(HideButton);
+        Scroller = new ScrollViewer { Content = Transcript, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        body.Child = Scroller;
+        levelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        levelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(Elapsed, 1);
+        levelRow.Children.Add(Waveform); levelRow.Children.Add(Elapsed);
+        CornerRadius = new CornerRadius(12);
+        Child = layout;
+        Apply(Configuration);
+    }
+
+    /// <summary>
     /// Both properties start as the Full preset, so SetState works before the first Apply.
     /// </summary>
     public VoiceOverlayEffectiveConfiguration Configuration { get; private set; } = VoiceOverlayEffectiveConfiguration.Resolve(VoiceOverlayPreset.Full);
