@@ -71,10 +71,11 @@ public class PhraseLibraryTests
         Assert.Equal([a], PhraseLibrary.Search(rows, "", "favorites", null, 0));
         Assert.Equal([a], PhraseLibrary.Search(rows, "", "all", folder.Id, 0));
         Assert.Empty(PhraseLibrary.Search(rows, "alpha beta", "all", null, 0));
-        Assert.Equal([c, a, b], PhraseLibrary.Search(rows, "", "all", null, 0));
-        Assert.Equal([b, a, c], PhraseLibrary.Search(rows, "", "all", null, 1));
-        Assert.Equal([a, b, c], PhraseLibrary.Search(rows, "", "all", null, 2));
-        Assert.Equal([c, b], PhraseLibrary.Search(rows, "", "recent", null, 3));
+        // The library's choices in order: last used, title, created (newest first).
+        Assert.Equal([c, b, a], PhraseLibrary.Search(rows, "", "all", null, 0));
+        Assert.Equal([a, b, c], PhraseLibrary.Search(rows, "", "all", null, 1));
+        Assert.Equal([c, a, b], PhraseLibrary.Search(rows, "", "all", null, 2));
+        Assert.Equal([c, b], PhraseLibrary.Search(rows, "", "recent", null, 0));
         Assert.Equal(b, PhraseLibrary.Search(rows, "", "all", null, 4)[0]);
     }
 

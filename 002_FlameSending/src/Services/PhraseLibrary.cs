@@ -183,11 +183,11 @@ public static class PhraseLibrary
                            r.Text.Contains(w, StringComparison.OrdinalIgnoreCase) ||
                            r.Folder.Contains(w, StringComparison.OrdinalIgnoreCase) ||
                            r.Tags.Contains(w, StringComparison.OrdinalIgnoreCase)));
+        // The codes are the library's sort choices: 0 last used, 1 title, 2 created (newest first).
         f = sort switch
         {
-            1 => f.OrderBy(r => r.Created),
-            2 => f.OrderBy(r => r.Title, StringComparer.CurrentCultureIgnoreCase),
-            3 => f.OrderByDescending(r => r.Used),
+            0 => f.OrderByDescending(r => r.Used),
+            1 => f.OrderBy(r => r.Title, StringComparer.CurrentCultureIgnoreCase),
             4 => f.OrderByDescending(r => r.Uses),
             _ => f.OrderByDescending(r => r.Created)
         };

@@ -4,7 +4,8 @@ using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Brushes = System.Windows.Media.Brushes;
 namespace FlameSending.Views
 {
- public partial class SignInRequiredDialog:Window{public SignInRequiredDialog(){InitializeComponent();LaterButton.Content=Services.LocalizationService.Current["OK"];Loaded+=(_,_)=>SignInButton.Focus();
+ public partial class SignInRequiredDialog:Window{public SignInRequiredDialog(){InitializeComponent();LaterButton.Content=Services.LocalizationService.Current["OK"];SignInButton.Content=Services.LocalizationService.Current["Sign in"];
+ Title=Services.LocalizationService.Current["Sign in required"];Heading.Text=Services.LocalizationService.Current["Sign in to use hotkeys"];Description.Text=Services.LocalizationService.Current["Quick messages, the radial menu and voice input insert text only for a signed-in account with active access."];Loaded+=(_,_)=>SignInButton.Focus();
  // Preview event so Escape and Enter act before the focused button does; Enter is ignored while
  // SignInButton is disabled.
  PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Escape){e.Handled=true;DialogResult=false;}else if(e.Key==Key.Enter){e.Handled=true;if(SignInButton.IsEnabled)DialogResult=true;}};}

@@ -321,8 +321,8 @@ public sealed class VoiceWindow : UserControl, IDisposable
         {
             await service.SuspendModelAsync(); status.Text = LocalizationService.Current["Downloading…"];
             // Progress<double> posts its callback to the UI context it was created on, so it can
-            // update controls. For example, 42.6 shows as "Downloading 43%".
-            await service.Models.DownloadAsync(model, new Progress<double>(p => { progress.Value = p; status.Text = LocalizationService.Current["Downloading "] + p.ToString("F0") + "%"; }), download.Token);
+            // update controls. The fraction 0..1 becomes a percent: 0.426 shows as "Downloading 43%".
+            await service.Models.DownloadAsync(model, new Progress<double>(p => { progress.Value = p * 100; status.Text = LocalizationService.Current["Downloading "] + (p * 100).ToString("F0") + "%"; }), download.Token);
             status.Text = LocalizationService.Current["Ready • SHA256 verified"];
         }
         catch (OperationCanceledException) { status.Text = LocalizationService.Current["Download cancelled. You can retry."]; }
