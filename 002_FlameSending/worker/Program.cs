@@ -163,7 +163,8 @@ internal static class Program
         var words = new List<(string Text, long Start, long End)>();
         try
         {
-            using var processor = Builder(factory, threads, mode).WithTokenTimestamps().Build();
+            // DisposeAsync waits for a cancelled pass to stop; a plain Dispose during processing throws.
+            await using var processor = Builder(factory, threads, mode).WithTokenTimestamps().Build();
             await foreach (var segment in processor.ProcessAsync(Samples(pcm), cancellation))
             {
                 text += segment.Text;

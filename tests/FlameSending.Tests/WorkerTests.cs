@@ -51,20 +51,24 @@ public class WorkerTests
 
         var input = worker.StandardInput.BaseStream;
         input.Write(new byte[5]); // a cancel while idle is ignored
-        input.Write(Frame(VoiceRecognitionMode.Encode("translate"), 16000));
-        input.Write(Frame((byte)(0x80 | VoiceRecognitionMode.Encode("transcribe_uk")), 16000));
+        // The cancel arrives while Whisper processes a minute-long preview (seconds uncancelled).
+        input.Write(Frame((byte)(0x80 | VoiceRecognitionMode.Encode("transcribe_uk")), 60 * 16000));
+        input.Flush();
+        await Task.Delay(500);
         input.Write(new byte[5]);
+        input.Write(Frame(VoiceRecognitionMode.Encode("translate"), 16000));
         input.Write(Frame((byte)(0x80 | VoiceRecognitionMode.Encode("transcribe")), 8000));
         input.Close();
         var (exit, lines, signals) = await Finish(worker);
 
         Assert.Equal(0, exit);
         Assert.Equal(3, lines.Length);
-        var full = JsonDocument.Parse(lines[0]).RootElement;
+        Assert.Equal("""{"text":"","words":[]}""", lines[0]);
+        var full = JsonDocument.Parse(lines[1]).RootElement;
         foreach (var field in new[] { "prepareMs", "setupMs", "inferenceMs", "translationMs" }) Assert.True(full.GetProperty(field).GetDouble() >= 0);
         Assert.True(full.GetProperty("peakBytes").GetInt64() > 0);
         Assert.Equal(JsonValueKind.String, full.GetProperty("text").ValueKind);
-        foreach (var preview in lines[1..].Select(line => JsonDocument.Parse(line).RootElement))
+        foreach (var preview in lines[2..].Select(line => JsonDocument.Parse(line).RootElement))
         {
             Assert.Equal(JsonValueKind.String, preview.GetProperty("text").ValueKind);
             Assert.All(preview.GetProperty("words").EnumerateArray(), word => Assert.True(word.GetProperty("end").GetDouble() >= word.GetProperty("start").GetDouble()));
