@@ -33,11 +33,11 @@ public sealed class UpdateService(Func<Task<AppRelease>>? fetch=null,string? cac
             next.Validate();
             Release=next;
             Error=null;
-            Directory.CreateDirectory(Path.GetDirectoryName(Cache)!);
             // Writing to a temporary file and then moving it means a crash never leaves a partial
-            // cache.
+            // cache. A cache that cannot be written is ignored, as a cache that cannot be read is.
+            try{Directory.CreateDirectory(Path.GetDirectoryName(Cache)!);
             File.WriteAllText(Cache+".tmp",JsonSerializer.Serialize(next));
-            File.Move(Cache+".tmp",Cache,true);
+            File.Move(Cache+".tmp",Cache,true);}catch{}
             DiagnosticHealth="PASS";PipelineDiagnostics.Record(DiagnosticComponent.Updater,DiagnosticStage.Initialize,DiagnosticOutcome.Pass);
         }
         catch(Exception ex)

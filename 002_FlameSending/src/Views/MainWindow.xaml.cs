@@ -894,7 +894,8 @@ public partial class MainWindow : Window
         // Only reports whether any input device is enumerated. NAudio errors become "Unknown".
         try { microphones = NAudio.Wave.WaveIn.DeviceCount > 0 ? "Yes (enumerated; capture permission not verified)" : "No"; }
         catch { microphones = "Unknown (enumeration unavailable)"; }
-        return new(new DateTimeOffset(Process.GetCurrentProcess().StartTime.ToUniversalTime()),
+        using var self = Process.GetCurrentProcess();
+        return new(new DateTimeOffset(self.StartTime.ToUniversalTime()),
             AppVersion.Current, Environment.OSVersion.Version.ToString(),
             RuntimeInformation.ProcessArchitecture.ToString(), dpi.PixelsPerInchX, dpi.PixelsPerInchY,
             InputPrivilegeDiagnostics.Integrity((uint)Environment.ProcessId, false),
@@ -988,7 +989,7 @@ public partial class MainWindow : Window
             if (currentPage == "Settings") SettingsHotkeysCard.BringIntoView();
         });
     }
-    string SectionTitle(string page) => L[page switch { "Radial" => "Radial overlay", "Shortcuts" => "Quick Messages", "Home" => "Home", "Voice" => "Voice Input", "Editor" => "Edit shortcut", "Account" => "Account", _ => page }];
+    string SectionTitle(string page) => L[page switch { "Radial" => "Radial overlay", "Shortcuts" => "Quick Messages", "Home" => "Home", "Voice" => "Voice Input", "Editor" => "Edit shortcut", "Account" => "Account", "Library" => "UI.b4e3ca781c0e", _ => page }];
     public string CurrentSection => currentPage;
     string SectionDescription(string page) => L[page switch
     {
@@ -1000,6 +1001,7 @@ public partial class MainWindow : Window
         "Profiles" => "Separate sets of messages and hotkeys for different tasks.",
         "Statistics" => "See the actual usage of your messages and hotkeys.",
         "About" => "A focused workspace for text and voice.",
+        "Library" => "UI.1084c6367e0f",
         _ => ""
     }];
     /// <summary>

@@ -53,7 +53,7 @@ public sealed class ModelManager
             try
             {
                 // Automatic redirects are off, so every hop passes the checks in the loop below.
-                using var handler = transport ?? new HttpClientHandler { AllowAutoRedirect = false, SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13, DefaultProxyCredentials = CredentialCache.DefaultCredentials }; using var client = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(30) }; Uri current = new(model.Url);
+                var handler = transport ?? new HttpClientHandler { AllowAutoRedirect = false, SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13, DefaultProxyCredentials = CredentialCache.DefaultCredentials }; using var client = new HttpClient(handler, transport == null) { Timeout = TimeSpan.FromMinutes(30) }; Uri current = new(model.Url);
                 // Requests the remainder. For example, a part of 104,857,600 bytes sends
                 // "bytes=104857600-".
                 using var request = new HttpRequestMessage(HttpMethod.Get, current); if (start > 0) request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(start, null); var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);

@@ -317,7 +317,7 @@ public sealed partial class SpeechEngine(string? executable = null) : ISpeechEng
             if (preview is not null) _ = CancelPreviewAsync(preview);
             ++finalRequests;
         }
-        try { await gate.WaitAsync(linked.Token); try { return await RequestAsync(pcm, mode, linked.Token); } finally { gate.Release(); } }
+        try { await gate.WaitAsync(linked.Token); try { await PrepareCoreAsync(model, preference, linked.Token); return await RequestAsync(pcm, mode, linked.Token); } finally { gate.Release(); } }
         finally { lock (previewGate) { --finalRequests; } }
     }
     private static async Task CancelPreviewAsync(CancellationTokenSource source)

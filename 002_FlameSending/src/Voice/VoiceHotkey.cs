@@ -89,7 +89,7 @@ public sealed class VoiceHotkey
                 modifierTap = null;
                 if (Capturing?.Invoke() == true)
                 {
-                    Captured?.Invoke(Format(vk, 0));
+                    Captured?.Invoke(Format(vk, Modifiers()));
                     return suppressed;
                 }
 

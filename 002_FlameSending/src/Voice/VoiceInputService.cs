@@ -122,7 +122,7 @@ public sealed class VoiceInputService : IDisposable
             if (target is not null && !observing)
             {
                 observing = true;
-                try { if (!await target.VerifyAsync()) { targetInvalidated = true; target.Invalidate(); } }
+                try { if (!await target.VerifyAsync()) { targetInvalidated = true; target?.Invalidate(); } }
                 finally { observing = false; }
             }
         };

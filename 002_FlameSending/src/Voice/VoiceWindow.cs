@@ -124,8 +124,8 @@ public sealed class VoiceWindow : UserControl, IDisposable
         Button(modelRow, LocalizationService.Current["Cancel download"], (_, _) => download?.Cancel());
         Button(modelRow, LocalizationService.Current["Delete model"], async (_, _) =>
         {
-            // Deleting is refused during a download or a recording.
-            if (download != null || service.Busy) { status.Text = LocalizationService.Current["Wait for the current operation."]; return; }
+            // Deleting is refused during a download, a recording or other model work.
+            if (download != null || service.Busy || service.ManagingModels) { status.Text = LocalizationService.Current["Wait for the current operation."]; return; }
             if (MessageBox.Show(Window.GetWindow(this), LocalizationService.Current["Delete the selected model? It can be downloaded again."], "Voice Input", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
             // The model is suspended before deletion. The finally block always clears
             // ManagingModels and queues a preload, whether deletion succeeded or failed.
@@ -312,7 +312,7 @@ public sealed class VoiceWindow : UserControl, IDisposable
 
     private async Task DownloadAsync()
     {
-        if (download != null || service.Busy) return;
+        if (download != null || service.Busy || service.ManagingModels) return;
         // ManagingModels makes Save and the runtime repair refuse to act meanwhile. Disabling the
         // combo keeps the download target fixed.
         download = new CancellationTokenSource(); models.IsEnabled = false; service.ManagingModels = true;
