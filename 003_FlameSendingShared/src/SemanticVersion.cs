@@ -84,4 +84,12 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
         // 1.0.0-alpha.1.
         return pre.Length.CompareTo(other.pre.Length);
     }
+
+    /// <summary>
+    /// Equal exactly when CompareTo gives 0, so versions parsed from the same text are equal and
+    /// hash alike.
+    /// </summary>
+    public bool Equals(SemanticVersion? other) => CompareTo(other) == 0;
+
+    public override int GetHashCode() => HashCode.Combine(numbers[0], numbers[1], numbers[2], string.Join('.', pre));
 }
