@@ -29,11 +29,11 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
         if (!m.Success) throw new FormatException("Invalid semantic version.");
 
         // Build metadata is never captured, so it plays no part in comparison.
-        var n = m.Groups[4].Success
+        var prerelease = m.Groups[4].Success
             ? m.Groups[4].Value.Split('.')
             : Array.Empty<string>();
         // Numeric prerelease identifiers with leading zeros, such as "01", are rejected.
-        if (n.Any(x =>
+        if (prerelease.Any(x =>
             x.Length > 1 &&
             x[0] == '0' &&
             x.All(char.IsDigit)))
@@ -46,7 +46,7 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
                 BigInteger.Parse(m.Groups[2].Value),
                 BigInteger.Parse(m.Groups[3].Value)
             },
-            n);
+            prerelease);
     }
 
     public int CompareTo(SemanticVersion? other)

@@ -90,15 +90,15 @@ public static class PhraseLibrary
         Hotkey parsed = Hotkey.Parse(key);
         // An existing binding with the same key is reused, so assigning twice adds no duplicate
         // shortcut.
-        Shortcut dlv = p.Shortcuts.FirstOrDefault(s =>
+        Shortcut delivery = p.Shortcuts.FirstOrDefault(s =>
             s.PhraseId == phrase.Id && Hotkey.TryParse(s.Hotkey, out Hotkey h) && h == parsed)!;
-        if (dlv == null)
+        if (delivery == null)
         {
-            dlv = new Shortcut();
-            dlv.Bind(phrase);
-            p.Shortcuts.Add(dlv);
+            delivery = new Shortcut();
+            delivery.Bind(phrase);
+            p.Shortcuts.Add(delivery);
         }
-        dlv.Hotkey = key; dlv.Enabled = true; return true;
+        delivery.Hotkey = key; delivery.Enabled = true; return true;
     }
 
     public static bool AssignRadial(Profile p, Phrase phrase, int count, int index, bool replace = false)

@@ -61,9 +61,9 @@ public sealed class RadialOverlayService : IDisposable
     public bool Handle(uint key, bool up, bool injected)
     {
         if (disposed) return false;
-        // Non-injected Escape (0x1b) aborts a pending, open or test overlay. Both its key-down and
+        // Non-injected Escape aborts a pending, open or test overlay. Both its key-down and
         // the matching key-up are swallowed, so the focused app never sees half a key press.
-        if (!injected && key == 0x1b)
+        if (!injected && key == Native.VK_ESCAPE)
         {
             if (escapeConsumed) { if (up) escapeConsumed = false; return true; }
             if (!up && (Gesture.Pending || open || test)) { escapeConsumed = true; Gesture.Cancel(); Cancel(); return true; }

@@ -56,23 +56,22 @@ internal static class RcDiagnosticReport
 
     public static string Build(RcDiagnosticSnapshot snapshot, string logFolder, DateTimeOffset utcNow)
     {
-        var s = snapshot;
         var text = new System.Text.StringBuilder($"FLAME SENDING DIAGNOSTICS\nGenerated UTC: {utcNow:O}\n");
         foreach (var (name, value) in new (string, object?)[]
         {
-            ("Process started UTC", s.Started.ToString("O")), ("Version", s.Version), ("Windows", s.Windows), ("Architecture", s.Architecture),
-            ("DPI", $"{s.DpiX}x{s.DpiY}"), ("Integrity", s.Integrity), ("Offline access active", s.OfflineActive), ("Master switch", s.Master),
-            ("Paused", s.Paused), ("Global hook installed", s.HookInstalled), ("Physical key observed", s.PhysicalObserved),
-            ("Quick bindings", s.QuickBindings), ("Radial attached", s.RadialAttached), ("Radial trigger valid", s.RadialValid),
-            ("Radial enabled", s.RadialEnabled), ("Voice present", s.VoicePresent), ("Voice worker", s.Worker), ("Microphone", s.Microphone),
-            ("Text injection present", s.InjectionPresent), ("UI locale", s.UiLocale), ("Recognition mode", s.RecognitionMode),
-            ("Access allowed", s.AuthAllowed), ("Storage loaded", s.StorageLoaded), ("Storage valid", s.StorageValid),
-            ("Phrases", s.PhraseCount), ("Folders", s.FolderCount), ("Broken references", s.BrokenReferences), ("Migration", s.Migration),
-            ("Last save", s.LastSave is { } saved ? saved ? "PASS" : "FAIL" : "NOT OBSERVED"), ("Updater", s.UpdaterHealth),
+            ("Process started UTC", snapshot.Started.ToString("O")), ("Version", snapshot.Version), ("Windows", snapshot.Windows), ("Architecture", snapshot.Architecture),
+            ("DPI", $"{snapshot.DpiX}x{snapshot.DpiY}"), ("Integrity", snapshot.Integrity), ("Offline access active", snapshot.OfflineActive), ("Master switch", snapshot.Master),
+            ("Paused", snapshot.Paused), ("Global hook installed", snapshot.HookInstalled), ("Physical key observed", snapshot.PhysicalObserved),
+            ("Quick bindings", snapshot.QuickBindings), ("Radial attached", snapshot.RadialAttached), ("Radial trigger valid", snapshot.RadialValid),
+            ("Radial enabled", snapshot.RadialEnabled), ("Voice present", snapshot.VoicePresent), ("Voice worker", snapshot.Worker), ("Microphone", snapshot.Microphone),
+            ("Text injection present", snapshot.InjectionPresent), ("UI locale", snapshot.UiLocale), ("Recognition mode", snapshot.RecognitionMode),
+            ("Access allowed", snapshot.AuthAllowed), ("Storage loaded", snapshot.StorageLoaded), ("Storage valid", snapshot.StorageValid),
+            ("Phrases", snapshot.PhraseCount), ("Folders", snapshot.FolderCount), ("Broken references", snapshot.BrokenReferences), ("Migration", snapshot.Migration),
+            ("Last save", snapshot.LastSave is { } saved ? saved ? "PASS" : "FAIL" : "NOT OBSERVED"), ("Updater", snapshot.UpdaterHealth),
         })
             text.Append(name).Append(": ").Append(value).Append('\n');
-        text.Append("\nVOICE RUNTIME\n").Append(s.VoiceRuntime ?? "NOT OBSERVED").Append("\n\nVOICE WORKER\n")
-            .Append(s.VoiceWorker?.Format() ?? "NOT OBSERVED").Append("\n\nSTAGES\n");
+        text.Append("\nVOICE RUNTIME\n").Append(snapshot.VoiceRuntime ?? "NOT OBSERVED").Append("\n\nVOICE WORKER\n")
+            .Append(snapshot.VoiceWorker?.Format() ?? "NOT OBSERVED").Append("\n\nSTAGES\n");
         var events = PipelineDiagnostics.Snapshot();
         foreach (var (component, stage) in Stages) text.Append($"{component} {stage}: {PipelineDiagnostics.Status(events, component, stage)}\n");
         text.Append("\nLAST VOICE ATTEMPT\n");

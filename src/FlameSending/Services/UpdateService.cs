@@ -64,7 +64,7 @@ public sealed class UpdateService(Func<Task<AppRelease>>? fetch=null,string? cac
         };
         // The updater reads these values by position. Order matters: process id, installer,
         // expected SHA-256, app folder, executable path.
-        foreach(var arg in new[]{Environment.ProcessId.ToString(),installer!,release.Sha256,AppContext.BaseDirectory,Environment.ProcessPath!})
+        foreach(var arg in new[]{Environment.ProcessId.ToString(),installer,release.Sha256,AppContext.BaseDirectory,Environment.ProcessPath!})
             start.ArgumentList.Add(arg);
         if(Process.Start(start)==null) throw new InvalidOperationException("Cannot start updater.");
     }
