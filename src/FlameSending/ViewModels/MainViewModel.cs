@@ -56,7 +56,7 @@ public class MainViewModel : Observable, IDisposable
         if (storage.Warning != null) SetStatus(storage.Warning);
     }
 
-    public FlameSending.Models.Configuration Config { get; }
+    public Configuration Config { get; }
     /// <summary>Whether the store completed loading at startup.</summary>
     public bool StorageLoaded => storage.Loaded;
     public bool StorageValid => storage.Warning == null;
@@ -418,12 +418,12 @@ public class MainViewModel : Observable, IDisposable
 
     /// <summary>Human-readable savings value (see <see cref="SavedTime"/>).</summary>
     public string SavedToday => SavedTime.FormatLocalized(
-        SavedTime.Aggregate(Config.SavedTimeEvents, DateTimeOffset.Now, TimeZoneInfo.Local).Item1);
+        SavedTime.Aggregate(Config.SavedTimeEvents, DateTimeOffset.Now, TimeZoneInfo.Local).Today);
     /// <summary>
-    /// Item2 is the monthly total from the same aggregation that SavedToday reads Item1 from.
+    /// The monthly total from the same aggregation that SavedToday reads.
     /// </summary>
     public string SavedMonth => SavedTime.FormatLocalized(
-        SavedTime.Aggregate(Config.SavedTimeEvents, DateTimeOffset.Now, TimeZoneInfo.Local).Item2);
+        SavedTime.Aggregate(Config.SavedTimeEvents, DateTimeOffset.Now, TimeZoneInfo.Local).Month);
 
     public void RefreshSavedTime()
     {

@@ -166,30 +166,27 @@ public partial class MainWindow : Window
         ShellBody.ColumnDefinitions[0].Width = new GridLength(narrow ? 240 : 260);
         ShellContent.Margin = new Thickness(narrow ? 12 : 16, 16, narrow ? 12 : 16, 10);
 
-        {
-            var i = ActualWidth < 1000;
-            TimeTodayLabel.Visibility = (i) switch { true => Visibility.Collapsed, _ => Visibility.Visible };
-            TimeMonthLabel.Visibility = (i) switch { true => Visibility.Collapsed, _ => Visibility.Visible };
-        }
+        TimeTodayLabel.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
+        TimeMonthLabel.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
         // Below 1100 px the profile panel moves to a second header row and spans both columns.
-        var wide = ActualWidth < 1100;
-        HomeInfoHeading.Margin = new Thickness(0, 0, wide ? 0 : 300, 0);
-        HomeInfoHeading.FontSize = wide ? 23 : 28;
+        var stacked = ActualWidth < 1100;
+        HomeInfoHeading.Margin = new Thickness(0, 0, stacked ? 0 : 300, 0);
+        HomeInfoHeading.FontSize = stacked ? 23 : 28;
         // Rows are rebuilt on each resize. With none defined, the grid has one implicit row, used
         // by the side-by-side layout.
         PageHeaderGrid.RowDefinitions.Clear();
-        if (wide)
+        if (stacked)
         {
             PageHeaderGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
             PageHeaderGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
         }
-        Grid.SetRow(ActiveProfilePanel, wide ? 1 : 0);
-        Grid.SetColumn(ActiveProfilePanel, wide ? 0 : 1);
-        Grid.SetColumnSpan(ActiveProfilePanel, wide ? 2 : 1);
+        Grid.SetRow(ActiveProfilePanel, stacked ? 1 : 0);
+        Grid.SetColumn(ActiveProfilePanel, stacked ? 0 : 1);
+        Grid.SetColumnSpan(ActiveProfilePanel, stacked ? 2 : 1);
         ActiveProfilePanel.HorizontalAlignment = HorizontalAlignment.Right;
-        ActiveProfilePanel.Margin = wide ? new(0, 8, 0, 0) : new(0, 22, 22, 0);
+        ActiveProfilePanel.Margin = stacked ? new(0, 8, 0, 0) : new(0, 22, 22, 0);
         // The floor of 100 keeps the header from collapsing on very small widths.
-        TextPageHeader.MaxWidth = wide ? Math.Max(100, ActualWidth - 250) : Math.Max(100, ActualWidth - 600);
+        TextPageHeader.MaxWidth = stacked ? Math.Max(100, ActualWidth - 250) : Math.Max(100, ActualWidth - 600);
         foreach (TextBlock text in TextPageHeader.Children.OfType<TextBlock>()) text.TextWrapping = TextWrapping.Wrap;
         foreach (var page in new[] { StatisticsPage, AboutPage })
             foreach (var grid in Descendants(page).OfType<UniformGrid>()) grid.Columns = ActualWidth < 1100 ? 1 : 3;
@@ -930,7 +927,7 @@ public partial class MainWindow : Window
     /// </summary>
     async void CopyDiagnosticSnapshot()
     {
-        if (!DiagnosticsCopyButton.IsEnabled) return; // Rc/W: overlapping clicks cannot enqueue clipboard work.
+        if (!DiagnosticsCopyButton.IsEnabled) return; // Overlapping clicks cannot enqueue clipboard work.
         DiagnosticsCopyButton.IsEnabled = false;
         try
         {
@@ -1104,8 +1101,8 @@ public partial class MainWindow : Window
         voice?.Dispose();
         vm = new();
         DataContext = vm;
-        // Rc/W: production-symmetric recreation; radial is attached/started
-        // after voice+hotkeys and before ApplyAccent/RefreshTray, as at launch.
+        // Recreated as at launch: radial is attached after voice and hotkeys and before
+        // ApplyAccent and RefreshTray.
         voice = new(() => vm.Config, () => ReminderRunning, injection);
         voice.Delivered += (text, recording, processing) => vm.RecordSavedTime("Voice", text, recording, processing);
         if (hotkeys is not null) hotkeys.VoiceKey = voice.Hotkey.Handle;
