@@ -534,13 +534,13 @@ public partial class PhraseLibraryView : UserControl, IDisposable
         if (ids.Count == 0) return;
         var profile = vm.Active;
         var shortcuts = profile.Shortcuts.Count(s => s.PhraseId is { } id && ids.Contains(id));
-        var enabled = profile.Shortcuts.Count(s => s.PhraseId is { } id && ids.Contains(id) && s.Hotkey.Length > 0);
+        var withHotkey = profile.Shortcuts.Count(s => s.PhraseId is { } id && ids.Contains(id) && s.Hotkey.Length > 0);
         // Counts every radial slot holding one of these ids, across all layouts.
         var radial = profile.RadialLayouts.Values.SelectMany(x => x).Count(id => id is { } value && ids.Contains(value));
         ShowModal(LocalizationService.Current.Format("UI.Library.DeleteTitle", ids.Count));
         // Reports how many shortcuts, shortcuts with a hotkey, and radial slots refer to the
         // phrases being deleted.
-        ModalBody.Children.Add(Hint(LocalizationService.Current.Format("UI.Library.References", shortcuts, enabled, radial)));
+        ModalBody.Children.Add(Hint(LocalizationService.Current.Format("UI.Library.References", shortcuts, withHotkey, radial)));
         ModalBody.Children.Add(B(Tr("DeleteConfirm"), () => _ = ExecuteAction(ids, PhraseBulkAction.Delete)));
         ModalBody.Children.Add(B(LocalizationService.Current["Cancel"], CloseModal));
     }
@@ -845,7 +845,7 @@ public partial class PhraseLibraryView : UserControl, IDisposable
         try
         {
             TagsInput.Text = Selected is null ? "" : string.Join(", ", Selected.Tags);
-            FolderChoice.SelectedItem = ((System.Collections.IEnumerable)FolderChoice.Items).Cast<FolderOption>().FirstOrDefault(f => f.Id == Selected?.FolderId);
+            FolderChoice.SelectedItem = FolderChoice.Items.Cast<FolderOption>().FirstOrDefault(f => f.Id == Selected?.FolderId);
             FavoriteTop.Content = FavoriteBottomStar.Text = Selected?.IsFavorite == true ? "★" : "☆";
             // The character count shows 0 when no phrase is selected.
             Characters.Text = LocalizationService.Current.Format("{0:N0} characters", Selected?.Text.Length ?? 0);
@@ -1076,8 +1076,8 @@ public partial class PhraseLibraryView : UserControl, IDisposable
         int count = vm.Settings.RadialOverlay.Sectors;
         void Show(int sectors)
         {
-            // Show reassigns the shared `count`, so the hit test, the sector list and Remove all
-            // use the sector count the user picked last.
+            // Show reassigns the shared `count`, so the hit test, the sector list and AssignSector
+            // all use the sector count the user picked last.
             count = sectors;
             ShowModal(LocalizationService.Current["UI.63a89719ce3a"] + phrase.Title + "»");
             WrapPanel preset = new();
@@ -1101,7 +1101,7 @@ public partial class PhraseLibraryView : UserControl, IDisposable
                 // radius is half the width minus 10: for a 200-wide visual, clicks within 90 of
                 // the centre are tested. `count` is read when the click happens, so it matches the
                 // preset currently shown.
-                Remove(RadialGeometry.Hit(new Point(point.X - visual.Width / 2, point.Y - visual.Height / 2), visual.Width / 2 - 10, count));
+                AssignSector(RadialGeometry.Hit(new Point(point.X - visual.Width / 2, point.Y - visual.Height / 2), visual.Width / 2 - 10, count));
             };
             ModalBody.Children.Add(hit);
             ComboBox selector = new()
@@ -1113,10 +1113,10 @@ public partial class PhraseLibraryView : UserControl, IDisposable
                 Margin = new System.Windows.Thickness(0, 0, 0, 8)
             };
             ModalBody.Children.Add(selector);
-            ModalBody.Children.Add(B(LocalizationService.Current["UI.9b5f3a682791"], () => Remove(selector.SelectedIndex)));
+            ModalBody.Children.Add(B(LocalizationService.Current["UI.9b5f3a682791"], () => AssignSector(selector.SelectedIndex)));
             ModalBody.Children.Add(B(LocalizationService.Current["Cancel"], CloseModal));
         }
-        void Remove(int index)
+        void AssignSector(int index)
         {
             // A negative index is ignored, so a click that maps to no sector does nothing.
             if (index < 0) return;

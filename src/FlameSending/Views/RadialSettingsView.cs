@@ -56,10 +56,10 @@ public sealed class RadialSettingsView : Controls.UserControl, IDisposable {
         PageScroll = new Controls.ScrollViewer { VerticalScrollBarVisibility=Controls.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility=Controls.ScrollBarVisibility.Disabled, CanContentScroll=false, Content=content };
         Content = PageScroll;
         var header = new Controls.DockPanel { Margin=new Thickness(0,0,0,12) };
-        var ret = B(LocalizationService.Current["← Quick Messages"]); ret.Margin=new Thickness(12,0,0,0);
+        var returnButton = B(LocalizationService.Current["← Quick Messages"]); returnButton.Margin=new Thickness(12,0,0,0);
         // Capture and the popup are closed before leaving the page so neither outlives it.
-        ret.Click += (_, _) => { EndCapture(); selector.IsOpen=false; back(); };
-        Controls.DockPanel.SetDock(ret, Controls.Dock.Right); header.Children.Add(ret);
+        returnButton.Click += (_, _) => { EndCapture(); selector.IsOpen=false; back(); };
+        Controls.DockPanel.SetDock(returnButton, Controls.Dock.Right); header.Children.Add(returnButton);
         var title = new Controls.StackPanel();
         title.Children.Add(H(LocalizationService.Current["Radial overlay"],22));
         title.Children.Add(M(LocalizationService.Current["Hold → select → release. Centre or Esc cancels."]));
@@ -141,7 +141,7 @@ public sealed class RadialSettingsView : Controls.UserControl, IDisposable {
     /// side of that modifier matches the stored trigger. capture.Handle ran with this gesture in
     /// hand, but the page-level validator still gets the final say before anything is saved.
     /// </summary>
-    private void AcceptCapture(string value) { if(!IsCapturing||disposed)return; EndCapture(); if(value=="Escape")return; if(!VoiceHotkey.TryParse(value,out var gesture)||VoiceHotkey.Reserved(gesture)){Warn(LocalizationService.Current["Reserved system key. Choose another."]);return;} if(gesture.Key==0x14&&gesture.Modifiers==0)value="CapsLock"; if(gesture.ModifierOnly)value=VoiceHotkey.Format((gesture.Key is 0xA0 or 0xA1?0x10u:gesture.Key is 0xA2 or 0xA3?0x11u:gesture.Key is 0xA4 or 0xA5?0x12u:gesture.Key),0); var blocked=validate(value); if(blocked!=null){Warn(blocked);return;} Warn(""); vm.Settings.RadialOverlay=Current with { Trigger=value }; vm.QueueSave(); Refresh(); }
+    private void AcceptCapture(string value) { if(!IsCapturing||disposed)return; EndCapture(); if(value=="Escape")return; if(!VoiceHotkey.TryParse(value,out var gesture)||VoiceHotkey.Reserved(gesture)){Warn(LocalizationService.Current["Reserved system key. Choose another."]);return;} if(gesture.Key==0x14&&gesture.Modifiers==0)value="CapsLock"; if(gesture.ModifierOnly)value=VoiceHotkey.Format((gesture.Key is Native.VK_LSHIFT or Native.VK_RSHIFT?Native.VK_SHIFT:gesture.Key is Native.VK_LCONTROL or Native.VK_RCONTROL?Native.VK_CONTROL:gesture.Key is Native.VK_LMENU or Native.VK_RMENU?Native.VK_MENU:gesture.Key),0); var blocked=validate(value); if(blocked!=null){Warn(blocked);return;} Warn(""); vm.Settings.RadialOverlay=Current with { Trigger=value }; vm.QueueSave(); Refresh(); }
     /// <summary>
     /// The trigger is validated only when the result is enabled. On refusal, Refresh puts the
     /// controls back to the stored settings.

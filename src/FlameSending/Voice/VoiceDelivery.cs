@@ -92,7 +92,7 @@ public static class VoiceDelivery
 
 public readonly record struct VoiceGesture(uint Key, uint Modifiers)
 {
-    public bool ModifierOnly => Key is 0x10 or 0x11 or 0x12 or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5;
+    public bool ModifierOnly => Key is Native.VK_SHIFT or Native.VK_CONTROL or Native.VK_MENU or Native.VK_LSHIFT or Native.VK_RSHIFT or Native.VK_LCONTROL or Native.VK_RCONTROL or Native.VK_LMENU or Native.VK_RMENU;
 
     /// <summary>
     /// Unmodified keys that would type into the focused field, so they are unsuitable as gestures.
