@@ -27,18 +27,18 @@ public sealed class CustomVocabulary
         {
             // Whole-word boundary built from Unicode letter, mark, digit and underscore classes,
             // so Cyrillic words are bounded too and a variant never matches inside a longer word.
-            const string b = @"(?<![\p{L}\p{M}\p{N}_])";
+            const string boundary = @"(?<![\p{L}\p{M}\p{N}_])";
             // Longer variants come first so the alternation prefers the longest overlapping key.
             // The ordinal tie-break keeps the pattern stable. A match running past one second
             // throws from Replace.
-            matcher = new Regex(b + "(?:" + string.Join('|', pairs.Keys.OrderByDescending(x => x.Length).ThenBy(x => x, StringComparer.Ordinal).Select(Regex.Escape)) + ")" + "(?![\\p{L}\\p{M}\\p{N}_])", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+            matcher = new Regex(boundary + "(?:" + string.Join('|', pairs.Keys.OrderByDescending(x => x.Length).ThenBy(x => x, StringComparer.Ordinal).Select(Regex.Escape)) + ")" + "(?![\\p{L}\\p{M}\\p{N}_])", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
         }
     }
     private static bool Valid(string s) => !string.IsNullOrWhiteSpace(s) && s.Length <= 128 && s == s.Trim() && !s.Any(char.IsControl);
     public static CustomVocabulary Load(string path)
     {
-        var i = new FileInfo(path);
-        if (i.Length > 256000) throw new InvalidDataException("Vocabulary file too large.");
+        var info = new FileInfo(path);
+        if (info.Length > 256000) throw new InvalidDataException("Vocabulary file too large.");
         return new CustomVocabulary(JsonSerializer.Deserialize<VocabularyFile>(File.ReadAllText(path), Json) ?? throw new InvalidDataException("Invalid vocabulary JSON."));
     }
     public static void Save(string path, VocabularyFile file)

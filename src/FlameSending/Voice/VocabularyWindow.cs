@@ -12,11 +12,11 @@ namespace FlameSending.Voice;
 public sealed class VocabularyWindow : UserControl
 {
     readonly List<VocabularyPair> pairs; readonly ListBox list; readonly TextBox variant = new(), preferred = new(); readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap };
-    readonly Func<string, string, string> t; readonly string path;
+    readonly Func<string, string, string> translate; readonly string path;
     public VocabularyWindow(Func<string, string, string> translate, string? filePath = null)
     {
         // Without a path this edits the general file, not the per-language one from PathFor.
-        path = filePath ?? VocabularyStore.FilePath; t = translate; var loaded = VocabularyStore.Load(path); pairs = [.. loaded.File.Pairs];
+        path = filePath ?? VocabularyStore.FilePath; this.translate = translate; var loaded = VocabularyStore.Load(path); pairs = [.. loaded.File.Pairs];
         var panel = new StackPanel { Margin = new(20) }; Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         panel.Children.Add(new TextBlock { Text = LocalizationService.Current["Exact, case-sensitive pairs for the selected language. Transcription only; translation is unchanged."], TextWrapping = TextWrapping.Wrap });
         list = new ListBox { Height = 230 }; panel.Children.Add(list); panel.Children.Add(new TextBlock { Text = LocalizationService.Current["Variant"] }); panel.Children.Add(variant);
@@ -44,5 +44,5 @@ public sealed class VocabularyWindow : UserControl
     /// Both labels go to translate, which picks the shown one.
     /// </summary>
     void Button(string en, string ru, Action action, StackPanel panel)
-    { var b = new Button { Content = t(en, ru), Margin = new(0, 5, 0, 0) }; b.Click += (_, _) => action(); panel.Children.Add(b); }
+    { var b = new Button { Content = translate(en, ru), Margin = new(0, 5, 0, 0) }; b.Click += (_, _) => action(); panel.Children.Add(b); }
 }

@@ -143,7 +143,7 @@ public sealed class VoiceHotkey
             return false;
         }
         LastDecision = "toggle";
-        Pressed?.Invoke(FlameSending.Services.Native.GetForegroundWindow());
+        Pressed?.Invoke(GetForegroundWindow());
         return true;
     }
 }

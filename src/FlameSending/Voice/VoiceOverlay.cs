@@ -321,7 +321,7 @@ public sealed class VoiceOverlay:Window
         if(h==IntPtr.Zero||dragging)return;
         // Width and Height are DIPs; at 144 DPI the scale is 1.5, so 280 DIPs become 420 pixels.
         double scale=GetDpiForWindow(h)/96.0;
-        double w=Math.Ceiling(Width*scale),height=Math.Ceiling(Height*scale);
+        double width=Math.Ceiling(Width*scale),height=Math.Ceiling(Height*scale);
         var screen=WinFormsScreen.PrimaryScreen;
         // A monitor that is gone falls back to the screen containing the saved point, clamped into
         // int range.
@@ -331,8 +331,8 @@ public sealed class VoiceOverlay:Window
                     (int)Math.Clamp(savedPosition.Y,int.MinValue,int.MaxValue)));
         var area=screen.WorkingArea;
         // With nothing saved, the default is the bottom-right corner, inset 22 DIPs.
-        Point p=savedPosition is null?new(area.Right-w-22*scale,area.Bottom-height-22*scale):new(savedPosition.X,savedPosition.Y);
-        p=VoiceOverlayPositionStore.Clamp(p,new(w,height),new(area.X,area.Y,area.Width,area.Height));
+        Point p=savedPosition is null?new(area.Right-width-22*scale,area.Bottom-height-22*scale):new(savedPosition.X,savedPosition.Y);
+        p=VoiceOverlayPositionStore.Clamp(p,new(width,height),new(area.X,area.Y,area.Width,area.Height));
         // SWP_NOSIZE | SWP_NOZORDER plus SWP_NOACTIVATE: moves only, without activating.
         SetWindowPos(h,IntPtr.Zero,(int)Math.Round(p.X),(int)Math.Round(p.Y),0,0,0x0005|0x0010);
     }

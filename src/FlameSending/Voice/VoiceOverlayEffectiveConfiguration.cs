@@ -40,7 +40,7 @@ public sealed record VoiceOverlayEffectiveConfiguration(
             Height = transcript || layout.Horizontal ? layout.Height : 120
         };
         // Scales Width and Height; Large on a 400-wide layout gives 460.
-        var size = settings.Size switch
+        var scale = settings.Size switch
         {
             VoiceOverlaySize.Small => 0.85,
             VoiceOverlaySize.Large => 1.15,
@@ -50,7 +50,7 @@ public sealed record VoiceOverlayEffectiveConfiguration(
             preset,
             adjustedLayout,
             capabilities,
-            size,
+            scale,
             settings.Opacity / 100d,
             settings.Timer ?? true,
             settings.Status ?? true,

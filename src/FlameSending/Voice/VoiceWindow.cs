@@ -102,8 +102,8 @@ public sealed class VoiceWindow : UserControl, IDisposable
             // Repair is offered only when the runtime allows it and no recording or model
             // operation is running.
             runtimeRepair.IsEnabled = service.Runtime.CanRepair && !service.Busy && !service.ManagingModels;
-            var acceleration = service.Engine.Backend == "Vulkan" ? "GPU / Vulkan" : service.Engine.Backend;
-            keyStatus.Text = service.Availability + " • Key: " + service.Hotkey.PressCount + " / " + service.Hotkey.LastDecision + "\nModel: " + service.Settings.Model + " • " + service.ModelStatus + " • Ready: " + service.Engine.Ready + " • Backend: " + acceleration;
+            var backend = service.Engine.Backend == "Vulkan" ? "GPU / Vulkan" : service.Engine.Backend;
+            keyStatus.Text = service.Availability + " • Key: " + service.Hotkey.PressCount + " / " + service.Hotkey.LastDecision + "\nModel: " + service.Settings.Model + " • " + service.ModelStatus + " • Ready: " + service.Engine.Ready + " • Backend: " + backend;
             if (service.VocabularyUnavailable) keyStatus.Text += "\n" + LocalizationService.Current["Vocabulary unavailable — using original recognition. Open the vocabulary editor."];
             var latency = service.Latency;
             // Inference is shown in seconds. For example, 1234 ms shows as "1.23 s".
@@ -173,7 +173,7 @@ public sealed class VoiceWindow : UserControl, IDisposable
         // Every index here relies on the construction order in the constructor, where each heading
         // is added directly before its control. "Minus one" therefore points at that heading.
         // Adding, removing or reordering a child there shifts every range below.
-        int modest = Array.IndexOf(items, modes) - 1, microphone = Array.IndexOf(items, microphones) - 1;
+        int mode = Array.IndexOf(items, modes) - 1, microphone = Array.IndexOf(items, microphones) - 1;
         int toggle = Array.IndexOf(items, hotkey) - 1, link = Array.IndexOf(items, keyStatus);
         int ai = Array.IndexOf(items, models) - 1, vocab = Array.IndexOf(items, vocabulary), assist = Array.IndexOf(items, automatic);
         // Clearing detaches the children so they can be re-parented into cards. A WPF element can
@@ -211,7 +211,7 @@ public sealed class VoiceWindow : UserControl, IDisposable
         void Place(Border card, int column, int row) { Grid.SetColumn(card, column); Grid.SetRow(card, row); grid.Children.Add(card); }
         // items[1] is the on/off checkbox (items[0] is the intro heading). The card title replaces
         // the mode heading, so the range starts at the combo box itself.
-        Place(Card(LocalizationService.Current["Recognition mode"], "Statistics", new[] { items[1] }.Concat(Range(modest + 1, microphone)).ToArray()), 0, 0);
+        Place(Card(LocalizationService.Current["Recognition mode"], "Statistics", new[] { items[1] }.Concat(Range(mode + 1, microphone)).ToArray()), 0, 0);
         Place(Card(LocalizationService.Current["Microphone"], "Voice", Range(microphone + 1, toggle)), 1, 0);
         Place(Card(LocalizationService.Current["System status"], "About", new UIElement[] { Note(LocalizationService.Current["Audio is processed locally. Model and recording status are shown below."]), keyStatus, runtimePanel }), 2, 0);
         var ixleraCommands = new Grid();
