@@ -118,7 +118,7 @@ public sealed class VoiceOverlayVisual : Border
 
         // Five rows are always created. Horizontal layouts use rows 0 to 2. Vertical ones use 0 to
         // 4, with row 1 taking the remaining height for the transcript body.
-        layout.RowDefinitions.Add(new RowDefinition { Height = horizontal ? GridLength.Auto : GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         layout.RowDefinitions.Add(new RowDefinition { Height = horizontal ? GridLength.Auto : new GridLength(1, GridUnitType.Star) });
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
